@@ -429,7 +429,7 @@ namespace Processing
             Directory.CreateDirectory(Path.GetDirectoryName(outShpPath));
 
             // Create shapefile datasource
-            Driver drv = Ogr.GetDriverByName("ESRI Shapefile")
+            var drv = Ogr.GetDriverByName("ESRI Shapefile")
                          ?? throw new Exception("OGR driver 'ESRI Shapefile' not available.");
             string outPath = outShpPath;
             using (DataSource ds = drv.CreateDataSource(outPath, null)
@@ -2054,7 +2054,7 @@ namespace Processing
     float[,] z,
     int[,] catchments,
     long[,] accumulation,
-    int[,] drainageDirection,
+    sbyte[,] drainageDirection,
     int[,] streamsMap,
     float cell_m)
         {
