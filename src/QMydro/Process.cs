@@ -1803,6 +1803,7 @@ namespace Processing
 
                     // if accumulation is too small, do not treat it as an outlet
                     if (accumulation[rr, cc] < MinOutletAccumulationCells) continue;
+                    if (catchments[rr, cc] == nextId) continue;   // a cell the line crosses twice is seeded once
 
                     validCount++;
                     if (accumulation[rr, cc] > bestAcc) bestAcc = accumulation[rr, cc];
@@ -1817,8 +1818,8 @@ namespace Processing
                     continue;
                 }
 
-                // (B) Record one or more principal outlets (tie-safe):
-                // every cell with the max accumulation is recorded
+                // (B) Record one principal outlet (tie-safe): the first cell with the max accumulation,
+                // as calculateStreams pairs outlet i with subcat i
                 foreach (var (rr, cc) in line)
                 {
                     if ((uint)rr >= (uint)rows || (uint)cc >= (uint)cols) continue;
@@ -1831,6 +1832,7 @@ namespace Processing
 
                         if (validCount == 0)
                             pq.Enqueue((rr, cc), -z[rr, cc]); // enqueue maxima once
+                        break;
                     }
                 }
 

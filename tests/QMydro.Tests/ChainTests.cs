@@ -24,12 +24,12 @@ namespace QMydro.Tests
         }
 
         // breach, D8, then subcatchments of 60 cells behind an outlet line across the valley, as the program chains them
-        static (float[,] z, sbyte[,] dir, long[,] acc, int[,] catchments, List<(int row, int col)> outlets) Subcatchments()
+        static (float[,] z, sbyte[,] dir, long[,] acc, int[,] catchments, List<(int row, int col)> outlets) Subcatchments(List<int> outletCols = null)
         {
             Process.subcats.Clear();
             var z = Valley();
             var (dir, acc) = Process.D8DirectionsAndAccumulation(z, Process.BreachDepressionsSAGA_Port(z));
-            var outletLine = Enumerable.Range(5, 11).Select(c => (27, c)).ToList();
+            var outletLine = (outletCols ?? Enumerable.Range(5, 11).ToList()).Select(c => (27, c)).ToList();
             var (catchments, outlets) = Process.calculateCatchments(z, dir, acc, new() { outletLine }, 60);
             return (z, dir, acc, catchments, outlets);
         }
@@ -79,6 +79,11 @@ namespace QMydro.Tests
             int cells = catchments.Cast<int>().Count(id => id != 0);
             Assert.Equal(acc[outlets[0].row, outlets[0].col], cells);
             Assert.Equal(cells, subcats.Sum(s => s.numCells));
+
+            // a line drawn with a vertex on the channel holds the outlet cell twice: seeded once, one outlet per subcatchment
+            (_, _, _, catchments, outlets) = Subcatchments(Enumerable.Range(5, 6).Concat(Enumerable.Range(10, 6)).ToList());
+            Assert.Equal(Process.subcats.Count, outlets.Count);
+            Assert.Equal(catchments.Cast<int>().Count(id => id != 0), Process.subcats.Values.Sum(s => s.numCells));
 
             // an outlet line over too little accumulation
             Process.subcats.Clear();
