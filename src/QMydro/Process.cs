@@ -279,7 +279,7 @@ namespace Processing
                 {
                     featureIndex++;
                     Geometry geom = feat.GetGeometryRef();
-                    if (geom == null || geom.GetGeometryType() != wkbGeometryType.wkbLineString)
+                    if (geom == null || Ogr.GT_Flatten(geom.GetGeometryType()) is not (wkbGeometryType.wkbLineString or wkbGeometryType.wkbMultiLineString))
                     {
                         feat.Dispose();
                         continue;
@@ -296,35 +296,42 @@ namespace Processing
                     double[] p1 = new double[3];
 
 
-                    for (int p = 0; p < geom.GetPointCount() - 1; p++)
+                    // Each part of a multipart line in turn; a LineString is its own single part
+                    int parts = geom.GetGeometryCount();
+                    for (int part = 0; part < Math.Max(1, parts); part++)
                     {
-                        geom.GetPoint(p, p0);
-                        geom.GetPoint(p + 1, p1);
+                        Geometry line = parts == 0 ? geom : geom.GetGeometryRef(part);
 
-                        // (X,Y) -> fractional pixel center coordinates
-                        double cx0 = (p0[0] - gt[0]) / gt[1];
-                        double cy0 = (p0[1] - gt[3]) / gt[5];
-                        double cx1 = (p1[0] - gt[0]) / gt[1];
-                        double cy1 = (p1[1] - gt[3]) / gt[5];
-
-                        // Clip the straight segment to the raster bounds.
-                        // Prevents “runs” off the grid and getting lost due to out-of-bound indices.
-                        bool clippedSeg;
-                        if (!ClipSegmentToRaster(ref cx0, ref cy0, ref cx1, ref cy1, cols, rows, out clippedSeg))
+                        for (int p = 0; p < line.GetPointCount() - 1; p++)
                         {
-                            // Entire segment is outside
-                            anyClipped = true;
-                            continue;
+                            line.GetPoint(p, p0);
+                            line.GetPoint(p + 1, p1);
+
+                            // (X,Y) -> fractional pixel center coordinates
+                            double cx0 = (p0[0] - gt[0]) / gt[1];
+                            double cy0 = (p0[1] - gt[3]) / gt[5];
+                            double cx1 = (p1[0] - gt[0]) / gt[1];
+                            double cy1 = (p1[1] - gt[3]) / gt[5];
+
+                            // Clip the straight segment to the raster bounds.
+                            // Prevents “runs” off the grid and getting lost due to out-of-bound indices.
+                            bool clippedSeg;
+                            if (!ClipSegmentToRaster(ref cx0, ref cy0, ref cx1, ref cy1, cols, rows, out clippedSeg))
+                            {
+                                // Entire segment is outside
+                                anyClipped = true;
+                                continue;
+                            }
+                            if (clippedSeg) anyClipped = true;
+
+                            // Supercover the clipped segment → grid cells (ends clamped to the grid)
+                            var raster = Bresenham4Connected(
+                                Math.Clamp((int)Math.Floor(cx0), 0, cols - 1), Math.Clamp((int)Math.Floor(cy0), 0, rows - 1),
+                                Math.Clamp((int)Math.Floor(cx1), 0, cols - 1), Math.Clamp((int)Math.Floor(cy1), 0, rows - 1)
+                            );
+
+                            allCells.AddRange(raster);
                         }
-                        if (clippedSeg) anyClipped = true;
-
-                        // Supercover the clipped segment → grid cells (ends clamped to the grid)
-                        var raster = Bresenham4Connected(
-                            Math.Clamp((int)Math.Floor(cx0), 0, cols - 1), Math.Clamp((int)Math.Floor(cy0), 0, rows - 1),
-                            Math.Clamp((int)Math.Floor(cx1), 0, cols - 1), Math.Clamp((int)Math.Floor(cy1), 0, rows - 1)
-                        );
-
-                        allCells.AddRange(raster);
                     }
 
                     // If nothing ended inside the DEM, say so and skip

@@ -7,7 +7,7 @@ using OSGeo.OSR;
 
 namespace OSGeo.OGR
 {
-    public enum wkbGeometryType { wkbUnknown = 0, wkbLineString = 2, wkbPolygon = 3, wkbMultiPolygon = 6, wkbGeometryCollection = 7, wkbMultiSurface = 12 }
+    public enum wkbGeometryType { wkbUnknown = 0, wkbLineString = 2, wkbPolygon = 3, wkbMultiLineString = 5, wkbMultiPolygon = 6, wkbGeometryCollection = 7, wkbMultiSurface = 12 }
 
     public enum FieldType { OFTInteger = 0, OFTReal = 2 }
 
@@ -16,12 +16,16 @@ namespace OSGeo.OGR
         [DllImport(Gdal.Lib)] static extern void OGRRegisterAll();
         [DllImport(Gdal.Lib)] static extern IntPtr OGRGetDriverByName(string name);
         [DllImport(Gdal.Lib)] static extern IntPtr OGROpen(string path, int update, IntPtr driver);
+        [DllImport(Gdal.Lib)] static extern wkbGeometryType OGR_GT_Flatten(wkbGeometryType type);
 
         public static void RegisterAll() => OGRRegisterAll();
 
         // GDAL before 3.11 names its in-memory driver "Memory"
         public static Driver GetDriverByName(string name)
             => Gdal.Of(OGRGetDriverByName(name), h => new Driver(h)) ?? (name == "MEM" ? GetDriverByName("Memory") : null);
+
+        // The type without its Z or M
+        public static wkbGeometryType GT_Flatten(wkbGeometryType eType) => OGR_GT_Flatten(eType);
 
         public static DataSource Open(string utf8_path, int update) => Gdal.Of(OGROpen(utf8_path, update, IntPtr.Zero), h => new DataSource(h));
     }

@@ -74,6 +74,16 @@ namespace QMydro.Tests
             var reprojected = Assert.Single(Process.ReadLineShapefileAsRasterIndices(lonLat, dem.proj, dem.gt, dem.rows, dem.cols));
             Assert.Equal(new[] { (8, 1), (8, 2), (8, 3), (8, 4) }, reprojected);
 
+            // a line with Z values, and a line in two parts: each one outlet line
+            string zAndParts = Path.Combine(Dir, "zparts.geojson");
+            File.WriteAllText(zAndParts, @"{ ""type"": ""FeatureCollection"", ""crs"": { ""type"": ""name"", ""properties"": { ""name"": ""EPSG:32633"" } }, ""features"": [
+                { ""type"": ""Feature"", ""properties"": {}, ""geometry"": { ""type"": ""LineString"", ""coordinates"": [[500045, 5001125, 10], [500105, 5001125, 10]] } },
+                { ""type"": ""Feature"", ""properties"": {}, ""geometry"": { ""type"": ""MultiLineString"", ""coordinates"": [[[500045, 5001005], [500075, 5001005]], [[500165, 5001005], [500195, 5001005]]] } } ] }");
+            var zAndPartsLines = Process.ReadLineShapefileAsRasterIndices(zAndParts, dem.proj, dem.gt, dem.rows, dem.cols);
+            Assert.Equal(2, zAndPartsLines.Count);
+            Assert.Equal(new[] { (2, 1), (2, 2), (2, 3) }, zAndPartsLines[0]);
+            Assert.Equal(new[] { (6, 1), (6, 2), (6, 5), (6, 6) }, zAndPartsLines[1]);
+
             Assert.Throws<FileNotFoundException>(() => Process.ReadLineShapefileAsRasterIndices(Path.Combine(Dir, "none.shp"), dem.proj, dem.gt, 10, 10));
         }
 
