@@ -1171,13 +1171,13 @@ namespace Processing
     double maxZDec = 0.0,
     double minZDrop = 0.0)
         {
-            var L = new BreachGrid
+            var breachGrid = new BreachGrid
             {
                 rows = dem.GetLength(0),
                 cols = dem.GetLength(1)
             };
 
-            L.z = new double[L.rows, L.cols];
+            breachGrid.z = new double[breachGrid.rows, breachGrid.cols];
 
             var carveLines = new List<List<(int row, int col)>>();
             if (maxLengthCells <= 0) return carveLines;
@@ -1186,15 +1186,15 @@ namespace Processing
             // We'll still return only breach cells; the caller decides how to apply them.
             double gz_min = double.PositiveInfinity, gz_max = double.NegativeInfinity;
 
-            for (int row = 0; row < L.rows; row++)
+            for (int row = 0; row < breachGrid.rows; row++)
             {
-                for (int col = 0; col < L.cols; col++)
+                for (int col = 0; col < breachGrid.cols; col++)
                 {
                     float v = dem[row, col];
                     if (float.IsNaN(v) || float.IsInfinity(v))
-                    { L.z[row, col] = double.NaN; continue; }
+                    { breachGrid.z[row, col] = double.NaN; continue; }
 
-                    L.z[row, col] = v;
+                    breachGrid.z[row, col] = v;
                     if (v < gz_min) gz_min = v;
                     if (v > gz_max) gz_max = v;
                 }
@@ -1224,15 +1224,15 @@ namespace Processing
 
 
             // 8 neighbors + index map
-            L.dX = new[] { 1, 1, 1, 0, -1, -1, -1, 0 };
-            L.dY = new[] { -1, 0, 1, 1, 1, 0, -1, -1 };
+            breachGrid.dX = new[] { 1, 1, 1, 0, -1, -1, -1, 0 };
+            breachGrid.dY = new[] { -1, 0, 1, 1, 1, 0, -1, -1 };
             float[] link_dist = { SQRT2, 1f, SQRT2, 1f, SQRT2, 1f, SQRT2, 1f };
 
 
             var xy = new List<(int row, int col)>();
-            for (int row = 1; row < L.rows - 1; row++)
-                for (int col = 1; col < L.cols - 1; col++)
-                    if (IsP(row, col, ref L))
+            for (int row = 1; row < breachGrid.rows - 1; row++)
+                for (int col = 1; col < breachGrid.cols - 1; col++)
+                    if (IsPit(row, col, ref breachGrid))
                         xy.Add((row, col));
 
             if (xy.Count == 0)
@@ -1283,9 +1283,9 @@ namespace Processing
                 int iy = xy[ii].row;
 
                 // Seed eligibility and basic setup (SAGA “m_bCarving” gate)
-                if (!IsP(iy, ix, ref L)) continue;
+                if (!IsPit(iy, ix, ref breachGrid)) continue;
 
-                double zStart = L.z[iy, ix];
+                double zStart = breachGrid.z[iy, ix];
                 if (IsND(zStart)) continue;
 
                 float gz = (float)zStart;
@@ -1316,14 +1316,14 @@ namespace Processing
                         }
 
                         // Bounds & nodata checks
-                        if (!IsDemInside(dy, dx, ref L))
+                        if (!IsDemInside(dy, dx, ref breachGrid))
                         {
                             gg_z[k] = -1f;
                             gg_b[k] = -1f;
                             continue;
                         }
 
-                        double zJ = L.z[dy, dx];
+                        double zJ = breachGrid.z[dy, dx];
                         if (IsND(zJ))
                         {
                             gg_z[k] = -1f;
@@ -1379,8 +1379,8 @@ namespace Processing
 
                     for (int dk = 0; dk < 8; dk++)
                     {
-                        int ii2 = i + L.dX[dk];
-                        int jj2 = j + L.dY[dk];
+                        int ii2 = i + breachGrid.dX[dk];
+                        int jj2 = j + breachGrid.dY[dk];
                         if ((uint)ii2 >= (uint)gd || (uint)jj2 >= (uint)gd) continue;
 
                         int kn = jj2 * gd + ii2;
@@ -1394,7 +1394,7 @@ namespace Processing
                         int back = (dk + 4) & 7;
                         float push = z * 0.5f * link_dist[dk];
 
-                        open.Push(new Node((ushort)ii2, (ushort)jj2, (ushort)back), push);
+                        open.Push(new Node(ii2, jj2, back), push);
                     }
                 }
 
@@ -1418,8 +1418,8 @@ namespace Processing
 
                     for (int dk = 0; dk < 8; dk++)
                     {
-                        int xn = ix2 + L.dX[dk];
-                        int yn = iy2 + L.dY[dk];
+                        int xn = ix2 + breachGrid.dX[dk];
+                        int yn = iy2 + breachGrid.dY[dk];
                         if ((uint)xn >= (uint)gd || (uint)yn >= (uint)gd) continue;
 
                         int kn = yn * gd + xn;
@@ -1432,7 +1432,7 @@ namespace Processing
                         if (ng >= gg_b[kn]) continue;
 
                         int back = (dk + 4) & 7;
-                        open.Push(new Node((ushort)xn, (ushort)yn, (ushort)back), ng);
+                        open.Push(new Node(xn, yn, back), ng);
                     }
                 }
 
@@ -1449,8 +1449,8 @@ namespace Processing
                         int p = pre[kk];
                         if (p < 0) break;
 
-                        i += L.dX[p];
-                        j += L.dY[p];
+                        i += breachGrid.dX[p];
+                        j += breachGrid.dY[p];
                         if ((uint)i >= (uint)gd || (uint)j >= (uint)gd) break;
 
                         if (gg_z[j * gd + i] >= float.MaxValue)
@@ -1476,23 +1476,23 @@ namespace Processing
                     int p = pre[kk];
                     if (p < 0) break;
 
-                    cx += L.dX[p];
-                    cy += L.dY[p];
-                    gi += L.dX[p];
-                    gj += L.dY[p];
+                    cx += breachGrid.dX[p];
+                    cy += breachGrid.dY[p];
+                    gi += breachGrid.dX[p];
+                    gj += breachGrid.dY[p];
 
                     if ((uint)gi >= (uint)gd || (uint)gj >= (uint)gd) break;
 
-                    if (!IsDemInside(cy, cx, ref L)) break;
+                    if (!IsDemInside(cy, cx, ref breachGrid)) break;
 
-                    double zCell = L.z[cy, cx];
+                    double zCell = breachGrid.z[cy, cx];
                     if (IsND(zCell)) break;
 
                     double zTargetMax = zPrev - eps;
 
                     if (zCell >= zTargetMax)
                     {
-                        L.z[cy, cx] = zTargetMax;
+                        breachGrid.z[cy, cx] = zTargetMax;
 
                         double drop = zCell - zTargetMax;
                         if (drop > maxDrop) maxDrop = drop;
@@ -1506,7 +1506,7 @@ namespace Processing
                         }
                     }
 
-                    zPrev = L.z[cy, cx];
+                    zPrev = breachGrid.z[cy, cx];
                     carveLine.Add((cy, cx));
                 }
 
@@ -2255,26 +2255,26 @@ namespace Processing
         internal static int GridIndex(int ix, int iy, int nx) => iy * nx + ix;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        private static bool IsDemInside(int rr, int cc, ref BreachGrid L)
-            => (uint)rr < (uint)L.rows && (uint)cc < (uint)L.cols;
+        private static bool IsDemInside(int rr, int cc, ref BreachGrid breachGrid)
+            => (uint)rr < (uint)breachGrid.rows && (uint)cc < (uint)breachGrid.cols;
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         internal static bool IsND(double vv) => double.IsNaN(vv) || double.IsInfinity(vv);
 
-        private static bool IsP(int rr, int cc, ref BreachGrid L)
+        private static bool IsPit(int rr, int cc, ref BreachGrid breachGrid)
         {
-            if (!IsDemInside(rr, cc, ref L)) return false;
+            if (!IsDemInside(rr, cc, ref breachGrid)) return false;
 
-            double zHere = L.z[rr, cc];
+            double zHere = breachGrid.z[rr, cc];
             if (IsND(zHere)) return false;
 
             for (int dk = 0; dk < 8; dk++)
             {
-                int yn = rr + L.dY[dk];
-                int xn = cc + L.dX[dk];
-                if (!IsDemInside(yn, xn, ref L)) continue;
+                int yn = rr + breachGrid.dY[dk];
+                int xn = cc + breachGrid.dX[dk];
+                if (!IsDemInside(yn, xn, ref breachGrid)) continue;
 
-                double n = L.z[yn, xn];
+                double n = breachGrid.z[yn, xn];
                 if (!IsND(n) && n < zHere) return false;
             }
             return true;
