@@ -1613,7 +1613,7 @@ namespace Processing
             int nextBasin = 1;
             int nc = 0;
 
-            // seed #1
+            // Seed the queue with the border basins
             foreach (var (sx, sy) in orderedBasinCells)
             {
                 basinID[sx, sy] = nextBasin;
@@ -1624,8 +1624,8 @@ namespace Processing
 
             // Output grids 
             sbyte[,] direction = new sbyte[nsX, nsY];
-            sbyte[,] n = new sbyte[nsX, nsY];  
-            var dQ = new sbyte[nsX, nsY];
+            sbyte[,] inflowCount = new sbyte[nsX, nsY];  
+            var inflowsDone = new sbyte[nsX, nsY];
             long[,] accumulationArray = new long[nsX, nsY];
 
             // reusable neighbor buffer to avoid allocs in loop capacity 8.
@@ -1640,24 +1640,21 @@ namespace Processing
             while (open.Count > 0)
             {
                 neighborsThisItem.Clear();
-                sbyte vim = 0;
+                sbyte inflows = 0;
 
                 open.TryDequeue(out var item, out var priority);
-                var (sxItem, syItem) = item;
+                var (x, y) = item;
                 iterations++;
 
                 if (iterations % 10000 == 0)
                 {
-                    int pct = (int)(nc * 100L / (long)totalnc);
+                    int pct = (int)(nc * 100L / totalnc);
                     if (pct != lastDrawnPct)
                     {
                         DrawProgress(nc, totalnc);
                         lastDrawnPct = pct;
                     }
                 }
-
-                int x = sxItem;
-                int y = syItem;
 
                 int xOffset = x - 1;
                 int yOffset = y - 1;
@@ -1675,7 +1672,7 @@ namespace Processing
                         if (basinID[kr, jc] == 0)
                         {
                             float elev = z[kr, jc];
-                            if (float.IsNaN(elev) || float.IsInfinity(elev) == true)
+                            if (IsNoData(elev))
                             {
                                 continue;
                             }
@@ -1687,7 +1684,7 @@ namespace Processing
 
                             // (sx,sy) -> (row,col) = (kr,jc)
                             // track if the neighbor is from a carved line(lake).
-                            if (LakeID[(int)kr, (int)jc] != 0)
+                            if (LakeID[kr, jc] != 0)
                             {
                                 neighborsThisItem.Add((kr, jc, float.NegativeInfinity));
                             }
@@ -1696,7 +1693,7 @@ namespace Processing
                                 neighborsThisItem.Add((kr, jc, elev));
                             }
 
-                            vim++; // remember if we found deeper basins.
+                            inflows++; // remember if we found deeper basins.
                         }
                     }
                 }
@@ -1711,21 +1708,20 @@ namespace Processing
                 foreach (var (bx, by, e) in neighborsThisItem)
                 {
                     // quantize to 3 decimal places (same as SAGA)
-                    var (rr, dd, qq) = ((ushort)bx, (ushort)by, e);
-                    // (sx,sy) -> (row,col) = (rr,dd), where rr is the SAGA x idx and dd is the SAGA y idx.
+                    // (sx,sy) -> (row,col) = (bx,by), where bx is the SAGA x idx and by is the SAGA y idx.
 
-                    open.Enqueue((rr, dd), ((float)Math.Round(qq, 3), priority.Item2 + 1L));
+                    open.Enqueue((bx, by), ((float)Math.Round(e, 3), priority.Item2 + 1L));
                 }
 
 
 
                 // Keep track of the number of basins ( Key part of this function) 
-                n[x, y] = vim;
+                inflowCount[x, y] = inflows;
 
                 // If not a border cell, compute accumulation from a DEM cell:
                 // start by counting self, then walk to the chosen drainage neighbor,
                 // decrement the neighbor’s “incoming link” counter, and continue until no neighbors remain.
-                if (vim == 0)
+                if (inflows == 0)
                 {
                     var start = (row: x, col: y);
 
@@ -1754,10 +1750,10 @@ namespace Processing
                                 {
                                     // Accumulate + mark one fewer pending “in-link” for the neighbor
                                     accumulationArray[kr, jc] += accumulationArray[row, col];
-                                    dQ[kr, jc]++;
+                                    inflowsDone[kr, jc]++;
 
                                     // If all in-links resolved, that neighbor is next to process
-                                    if (n[kr, jc] == dQ[kr, jc])
+                                    if (inflowCount[kr, jc] == inflowsDone[kr, jc])
                                         start = (kr, jc);
                                 }
                             }
