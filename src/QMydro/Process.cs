@@ -983,13 +983,13 @@ namespace Processing
         }
 
         private static bool IsPoly(wkbGeometryType t) =>
-            t == wkbGeometryType.wkbPolygon || (int)t == unchecked((int)0x80000003); // wkbPolygon25D
+            t == wkbGeometryType.wkbPolygon || t == wkbGeometryType.wkbPolygon25D;
 
         private static bool IsMP(wkbGeometryType t) =>
-            t == wkbGeometryType.wkbMultiPolygon || (int)t == unchecked((int)0x80000006); // wkbMultiPolygon25D
+            t == wkbGeometryType.wkbMultiPolygon || t == wkbGeometryType.wkbMultiPolygon25D;
 
         private static bool IsColl(wkbGeometryType t) =>
-            t == wkbGeometryType.wkbGeometryCollection || (int)t == unchecked((int)0x80000007) // GeometryCollection25D
+            t == wkbGeometryType.wkbGeometryCollection || t == wkbGeometryType.wkbGeometryCollection25D
             || t == wkbGeometryType.wkbMultiSurface;
 
         /// <summary>

@@ -7,7 +7,8 @@ using OSGeo.OSR;
 
 namespace OSGeo.OGR
 {
-    public enum wkbGeometryType { wkbUnknown = 0, wkbLineString = 2, wkbPolygon = 3, wkbMultiLineString = 5, wkbMultiPolygon = 6, wkbGeometryCollection = 7, wkbMultiSurface = 12 }
+    public enum wkbGeometryType { wkbUnknown = 0, wkbLineString = 2, wkbPolygon = 3, wkbMultiLineString = 5, wkbMultiPolygon = 6, wkbGeometryCollection = 7, wkbMultiSurface = 12,
+        wkbPolygon25D = unchecked((int)0x80000003), wkbMultiPolygon25D = unchecked((int)0x80000006), wkbGeometryCollection25D = unchecked((int)0x80000007) }
 
     public enum FieldType { OFTInteger = 0, OFTReal = 2 }
 
