@@ -160,7 +160,7 @@ namespace Processing
                 double[] geotransform = new double[6];
                 dataset.GetGeoTransform(geotransform);
 
-                double originY = geotransform[3] + geotransform[5] * dataset.RasterYSize / 2.0;
+                double centerY = geotransform[3] + geotransform[5] * dataset.RasterYSize / 2.0;
 
                 double cellSizeX, cellSizeY;
 
@@ -173,7 +173,7 @@ namespace Processing
                 {
                     const double deg2rad = Math.PI / 180.0;
                     const double metersPerDegLat = 111319.49079327358;
-                    double metersPerDegLon = metersPerDegLat * Math.Cos(originY * deg2rad);
+                    double metersPerDegLon = metersPerDegLat * Math.Cos(centerY * deg2rad);
 
                     cellSizeX = geotransform[1] * metersPerDegLon;
                     cellSizeY = Abs(geotransform[5]) * metersPerDegLat;
@@ -438,13 +438,12 @@ namespace Processing
             // Create shapefile datasource
             var drv = Ogr.GetDriverByName("ESRI Shapefile")
                          ?? throw new Exception("OGR driver 'ESRI Shapefile' not available.");
-            string outPath = outShpPath;
-            using (DataSource ds = drv.CreateDataSource(outPath, null)
-                                   ?? throw new Exception("Could not create shapefile: " + outPath))
+            using (DataSource ds = drv.CreateDataSource(outShpPath, null)
+                                   ?? throw new Exception("Could not create shapefile: " + outShpPath))
             {
                 // Spatial reference (from raster or custom WKT)
-                var srs = new OSGeo.OSR.SpatialReference(targetSRS_WKT);
-                srs.SetAxisMappingStrategy(OSGeo.OSR.AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
+                var srs = new SpatialReference(targetSRS_WKT);
+                srs.SetAxisMappingStrategy(AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
                 srs.AutoIdentifyEPSG();
 
                 var lyr = ds.CreateLayer("lines", srs,
@@ -538,8 +537,8 @@ namespace Processing
             using DataSource ds = drv.CreateDataSource(outShpPath, null)
                                   ?? throw new Exception("Could not create shapefile: " + outShpPath);
 
-            var srs = new OSGeo.OSR.SpatialReference(targetSRS_WKT);
-            srs.SetAxisMappingStrategy(OSGeo.OSR.AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
+            var srs = new SpatialReference(targetSRS_WKT);
+            srs.SetAxisMappingStrategy(AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
             srs.AutoIdentifyEPSG();
 
             var lyr = ds.CreateLayer("lines", srs, wkbGeometryType.wkbLineString, null)
@@ -882,18 +881,17 @@ namespace Processing
                             outLayer.SyncToDisk();
                             outDs.SyncToDisk();
 
-                            // Create the node links , used unordered dictionary for safety.
-                            var intSubToPixel = new Dictionary<int, (double x, double y)>(idToPoint);
+                            // Create the node links
                             var lines = new List<List<(int row, int col)>>();
 
                             for (int sub = 1; sub <= subcats.Count; sub++)
                             {
                                 var downstream = subcats[sub].downstream_id;
-                                if (downstream <= 0 || downstream == -1)
+                                if (downstream <= 0)
                                     continue;
 
-                                if (intSubToPixel.TryGetValue(sub, out var w1) &&
-                                    intSubToPixel.TryGetValue(downstream, out var w2))
+                                if (idToPoint.TryGetValue(sub, out var w1) &&
+                                    idToPoint.TryGetValue(downstream, out var w2))
                                 {
                                     var link = new List<(int row, int col)>();
 
@@ -909,12 +907,11 @@ namespace Processing
                             }
 
                             string outputDir = Path.GetDirectoryName(outShpPath);
-                            string newName = "QMydro_NodalLinks.shp";
-                            string nodalLinks = Path.Combine(outputDir, newName);
+                            string nodalLinks = Path.Combine(outputDir, "QMydro_NodalLinks.shp");
 
 
 
-                            Process.WriteRasterIndexLinesToShapefile(
+                            WriteRasterIndexLinesToShapefile(
     lines,
     nodalLinks,
     targetSRS_WKT,
