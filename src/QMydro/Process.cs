@@ -1794,7 +1794,7 @@ namespace Processing
                 int validCount = 0;
                 long bestAcc = long.MinValue;
 
-                // (A) Seed candidates along this line
+                // Seed candidates along this line
                 foreach (var (rr, cc) in line)
                 {
                     // bounds
@@ -1818,7 +1818,7 @@ namespace Processing
                     continue;
                 }
 
-                // (B) Record one principal outlet (tie-safe): the first cell with the max accumulation,
+                // Record one principal outlet (tie-safe): the first cell with the max accumulation,
                 // as calculateStreams pairs outlet i with subcat i
                 foreach (var (rr, cc) in line)
                 {
@@ -1864,13 +1864,10 @@ namespace Processing
                         // If neighbor flows INTO the current cell
                         if (drainageDirection[rr, cc] == d8[rr - r + 1, cc - c + 1])
                         {
-                            if (id != claimed[rr, cc])
+                            if (id != claimed[rr, cc] && claimed[rr, cc] != 0)
                             {
-                                if (id != claimed[rr, cc] && claimed[rr, cc] != 0)
-                                {
-                                    subcats[claimed[rr, cc]].downstream_id = id;
-                                    subcats[id].upstream_ids.Add(claimed[rr, cc]);
-                                }
+                                subcats[claimed[rr, cc]].downstream_id = id;
+                                subcats[id].upstream_ids.Add(claimed[rr, cc]);
                             }
 
                             if (catchments[rr, cc] == 0)
@@ -1942,7 +1939,7 @@ namespace Processing
                 currentY = principalOutlets[i - 1].col;
                 do
                 {
-                    // Step 1: Find the max accumulation neighbor that flows INTO (currentX, currentY)
+                    // Find the max accumulation neighbor that flows INTO (currentX, currentY)
                     long maxAcc = long.MinValue;
                     int nextX = -1, nextY = -1;
 
@@ -2001,7 +1998,7 @@ namespace Processing
 
                 } while (nextSubID == i);
 
-                // Case 1: If the entire segment ended up length = 0 
+                // If the entire segment ended up length = 0 
                 if (channelLength_m == 0)
                 {
                     subcats[i].channelLength_m = 0;
@@ -2010,10 +2007,9 @@ namespace Processing
                 else
                 {
                     // sort of weighted-average slope from “elevation length / length” minus the outlet, etc.
-                    float T = (channelSlope_w / channelLength_m - minElev) / (channelLength_m / 2.0f);
-                    subcats[i].channelSlope = T;
+                    subcats[i].channelSlope = (channelSlope_w / channelLength_m - minElev) / (channelLength_m / 2.0f);
 
-                    // Case 2: We have a multi-cell stream line
+                    // We have a multi-cell stream line
                     //  mark the rasterMap and build the array
                     var xy = new List<(double row, double col)>(streamX.Count);
                     foreach (var (rr, cc) in streamX)
@@ -2089,12 +2085,9 @@ namespace Processing
             int rowsDone = 0;
             int progressEvery = Math.Max(1, rows / 200);
 
-            var opts = new ParallelOptions();
-
             // Thread-local accumulation to avoid coarse lock on every contribution
             Parallel.For(
                 0, rows,
-                opts,
                 localInit: () => new ThreadLocalBuckets(),
                 body: (i, state, local) =>
                 {
